@@ -27,7 +27,7 @@ internal sealed class EcranDistant : Control
 
     public EcranDistant()
     {
-        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.Selectable, true);
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw | ControlStyles.Selectable, true);
         TabStop = true;
     }
 
@@ -76,12 +76,6 @@ internal sealed class EcranDistant : Control
         if (image == null) return;
         e.Graphics.InterpolationMode = InterpolationMode.HighQualityBilinear;
         e.Graphics.DrawImage(image, Zone());
-    }
-
-    protected override void OnResize(EventArgs e)
-    {
-        base.OnResize(e);
-        Invalidate();
     }
 
     // Un message de souris, à la position p ramenée en pixels de l'image.

@@ -69,6 +69,7 @@ internal sealed class Lien
         try { Ferme?.Invoke(raison); } catch { }
     });
 
+    // Depuis n'importe quel fil, sans attendre : les paquets partent un à un, dans l'ordre.
     public async void Envoyer(byte[] paquet)
     {
         await envoi.WaitAsync().ConfigureAwait(false);
@@ -80,7 +81,7 @@ internal sealed class Lien
         finally { envoi.Release(); }
     }
 
-    // Sans effet la deuxième fois ; la réception s'arrête et Ferme est levé.
+    // Coupe la liaison, sans effet la deuxième fois ; la réception s'arrête alors et lève Ferme.
     public void Fermer(string raison)
     {
         try { ws.Abort(); } catch { }
