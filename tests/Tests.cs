@@ -231,17 +231,17 @@ public class Visites
         var hote = EnLigne(out var reg);
         var sessions = new ConcurrentQueue<string?>();
         hote.SessionChange += sessions.Enqueue;
+        // The host hears of the departure once the relay has let the controller go.
+        Controleur.Session(hote, reg).Lien.Fermer("");
+        Attendre(() => sessions.SequenceEqual(["Test", null]));
+
         var c = Controleur.Session(hote, reg);
         hote.Deconnecter();
         // An image may still be on its way before fin.
         byte[] b;
         do b = c.Paquet(); while (b[0] == 1);
         Assert.Equal("fin", Proto.Texte(Proto.Lire(b)!, "t"));
-        Attendre(() => sessions.SequenceEqual(["Test", null]));
-        c.Lien.Fermer("");
-
-        Controleur.Session(hote, reg).Lien.Fermer("");
-        Attendre(() => sessions.SequenceEqual(["Test", null, "Test", null]));
+        Assert.True(sessions.SequenceEqual(["Test", null, "Test", null]));
     }
 
     [Fact]
