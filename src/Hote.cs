@@ -10,6 +10,7 @@ namespace BureauFacile;
 internal sealed class Hote
 {
     const string Lettres = "abcdefghjkmnpqrstuvwxyz23456789";
+    static readonly ImageCodecInfo Jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
 
     readonly Reglages reg;
     /// <summary>
@@ -240,7 +241,7 @@ internal sealed class Hote
         m.WriteByte(1);
         using var p = new EncoderParameters(1);
         p.Param[0] = new EncoderParameter(Encoder.Quality, (long)qualite);
-        image.Save(m, ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid), p);
+        image.Save(m, Jpeg, p);
         dernierEnvoi = DateTime.UtcNow;
         lien?.Envoyer(m.ToArray());
     }
