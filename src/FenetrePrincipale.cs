@@ -113,10 +113,20 @@ internal sealed class FenetrePrincipale : Form
             AutoSize = true, Location = new Point(20, 312),
             Font = Theme.Police(9.5f), ForeColor = Theme.Texte
         };
-        // Reading or writing the Windows startup setting may throw; the box then stays unchecked
-        // or the change is lost without a message.
+        // Reading the Windows startup setting may throw; the box then stays unchecked. A change that
+        // can't be written is told, and the box goes back to what is saved.
         try { demarrage.Checked = Reglages.DemarreAvecWindows; } catch { }
-        demarrage.CheckedChanged += (_, _) => { try { Reglages.DemarreAvecWindows = demarrage.Checked; } catch { } };
+        bool retour = false;
+        demarrage.CheckedChanged += (_, _) =>
+        {
+            if (retour) return;
+            try { Reglages.DemarreAvecWindows = demarrage.Checked; }
+            catch (Exception ex)
+            {
+                retour = true; demarrage.Checked = !demarrage.Checked; retour = false;
+                MessageBox.Show(this, "Le démarrage avec Windows n'a pas pu être changé : " + ex.Message, "Bureau Facile", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+        };
         carteHote.Controls.Add(demarrage);
 
         var carteClient = Carte(new Rectangle(420, 90, 380, 370), "CONTRÔLER UN AUTRE POSTE");
