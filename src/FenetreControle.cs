@@ -264,9 +264,9 @@ internal sealed class FenetreControle : Form
         {
             case "bonjour":
                 nonce = Proto.Texte(o, "nonce");
-                string nomSer = Proto.Texte(o, "nom");
-                if (nomSer.Length > 0)
-                    Text = "Bureau Facile — " + nomSer + " (" + Reglages.Formater(id) + ")";
+                string nomHote = Proto.Texte(o, "nom");
+                if (nomHote.Length > 0)
+                    Text = "Bureau Facile — " + nomHote + " (" + Reglages.Formater(id) + ")";
                 // The request starts only after "bonjour", so the nonce is known before any
                 // password can be sent.
                 Envoyer(new JsonObject { ["t"] = "demande", ["nom"] = Environment.MachineName });
