@@ -78,7 +78,6 @@ internal sealed class FenetreControle : Form
         ok.Location = new Point(250, 4);
         ok.Click += (_, _) => EnvoyerMdp();
         mdp.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; EnvoyerMdp(); } };
-        zoneMdp.Height = 44;
         zoneMdp.Size = new Size(342, 44);
         mdp.Location = new Point(0, 6);
         zoneMdp.Controls.Add(mdp);
@@ -147,7 +146,6 @@ internal sealed class FenetreControle : Form
         table.RowStyles.Add(new RowStyle(SizeType.Absolute, 50));
         table.RowStyles.Add(new RowStyle(SizeType.Absolute, 34));
         table.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
-        message.Dock = erreur.Dock = DockStyle.Fill;
         table.Controls.Add(new Panel(), 0, 0);
         table.Controls.Add(message, 0, 1);
         table.Controls.Add(zoneMdp, 0, 2);
