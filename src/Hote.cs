@@ -240,7 +240,7 @@ internal sealed class Hote
         var m = new MemoryStream();
         m.WriteByte(1);
         using var p = new EncoderParameters(1);
-        p.Param[0] = new EncoderParameter(Encoder.Quality, (long)qualite);
+        p.Param[0] = new EncoderParameter(Encoder.Quality, qualite);
         image.Save(m, Jpeg, p);
         dernierEnvoi = DateTime.UtcNow;
         lien?.Envoyer(m.ToArray());
